@@ -1,0 +1,11 @@
+namespace Core.Services.Shared
+{
+    /// <summary>
+    /// One consumer on the configured queue. Start opens it and Stop closes it.
+    /// </summary>
+    public interface IQueueReader
+    {
+        void Start();
+        void Stop();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Core.Services.Shared
+{
+    /// <summary>
+    /// Start returns before the readers are running.
+    /// </summary>
+    public interface IServiceMainEntry
+    {
+        void Start();
+        void Stop();
+    }
+}
