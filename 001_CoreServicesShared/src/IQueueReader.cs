@@ -6,6 +6,7 @@ namespace Core.Services.Shared
     public interface IQueueReader
     {
         void Start();
+        void Start(string queue, string failExchange);
         void Stop();
     }
 }

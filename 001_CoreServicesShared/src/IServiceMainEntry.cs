@@ -6,6 +6,7 @@ namespace Core.Services.Shared
     public interface IServiceMainEntry
     {
         void Start();
+        void Start(int numberOfSubscribers, Func<IQueueReader> readerFactory, string queue, string failExchange);
         void Stop();
     }
 }

@@ -10,12 +10,13 @@ namespace Core.Services.Shared
     /// </summary>
     public class QueueReader: IQueueReader
     {
-        private readonly ILogger<QueueReader> _logger;
+        private readonly ILogger _logger;
         private readonly IServiceAppSettings _appSettings;
         private readonly IServiceWorker serviceWorker;
         private ConnectionFactory factory;
         private IConnection connection;
         private IModel channel;
+        private string failExchange;
         private AsyncEventingBasicConsumer consumer;
         private readonly CancellationTokenSource cancelTokenSource = new CancellationTokenSource();
 
@@ -26,9 +27,28 @@ namespace Core.Services.Shared
             _logger = logger;
         }
 
+        /// <summary>
+        /// For a reader that handles each message itself, in Handle, rather than through a worker.
+        /// </summary>
+        protected QueueReader(IServiceAppSettings appSettings, ILogger logger)
+        {
+            _appSettings = appSettings;
+            _logger = logger;
+        }
+
 
         public virtual void Start()
         {
+            Start(_appSettings.RabbitMqQueue, null);
+        }
+
+        /// <summary>
+        /// A message whose handling throws is published, body unchanged, to failExchange when one is
+        /// given.
+        /// </summary>
+        public virtual void Start(string queue, string failExchange)
+        {
+            this.failExchange = failExchange;
             try
             {
 
@@ -41,7 +61,11 @@ namespace Core.Services.Shared
                 channel = connection.CreateModel();
                 // The queue is durable, not exclusive and not auto-deleted, so several readers can
                 // share it.
-                channel.QueueDeclare(_appSettings.RabbitMqQueue, true, false, false, null);
+                channel.QueueDeclare(queue, true, false, false, null);
+                if (!string.IsNullOrEmpty(failExchange))
+                {
+                    channel.ExchangeDeclare(failExchange, ExchangeType.Fanout, true);
+                }
                 //Only allow one msg to be sent to this consumer at a time
                 channel.BasicQos(0, 1, false);
 
@@ -50,7 +74,7 @@ namespace Core.Services.Shared
 
                 // autoAck is false, and each message is acknowledged in OnItemReceivedAsync. With
                 // a prefetch of 1, the next message arrives only after the previous one is acked.
-                channel.BasicConsume(_appSettings.RabbitMqQueue, false, consumer);
+                channel.BasicConsume(queue, false, consumer);
             }
             catch (Exception ex)
             {
@@ -67,11 +91,15 @@ namespace Core.Services.Shared
         {
             try
             {
-                await serviceWorker.Execute(ea.Body, cancelTokenSource.Token);
+                await Handle(ea.Body, cancelTokenSource.Token);
             }
             catch (Exception e)
             {
                 _logger.LogError(e,"Error in queue reader");
+                if (!string.IsNullOrEmpty(failExchange))
+                {
+                    channel.BasicPublish(failExchange, "", null, ea.Body);
+                }
             }
             finally
             {
@@ -79,6 +107,11 @@ namespace Core.Services.Shared
                 channel.BasicAck(ea.DeliveryTag,false);
             }
 
+        }
+
+        protected virtual Task Handle(byte[] payload, CancellationToken cancellationToken)
+        {
+            return serviceWorker.Execute(payload, cancellationToken);
         }
 
         public virtual void Stop()

@@ -29,19 +29,29 @@ namespace Core.Services.Shared
             Task.Delay(1000).ContinueWith(task => DoStart());
         }
 
+        public void Start(int numberOfSubscribers, Func<IQueueReader> readerFactory, string queue, string failExchange)
+        {
+            Task.Delay(1000).ContinueWith(task => DoStart(numberOfSubscribers, readerFactory, queue, failExchange));
+        }
+
         public void DoStart()
+        {
+            DoStart(serviceAppSettings.NumberOfSubscribers, () => dependencyInjectionFactory.GetService<IQueueReader>(),
+                serviceAppSettings.RabbitMqQueue, null);
+        }
+
+        public void DoStart(int nbrProcessors, Func<IQueueReader> readerFactory, string queue, string failExchange)
         {
             // A value of zero or less starts no readers but still sets up the response-time
             // updater.
-            var nbrProcessors = serviceAppSettings.NumberOfSubscribers;
             _logger.LogInformation($"Starting {nbrProcessors} Data Receivers...");
 
             for(var i=0; i<nbrProcessors; i++)
             {
                 // Resolved on each pass, so every reader has its own connection and channel only
                 // if the container returns a new instance each time.
-                var queueReader = dependencyInjectionFactory.GetService<IQueueReader>();
-                queueReader.Start();
+                var queueReader = readerFactory();
+                queueReader.Start(queue, failExchange);
                 _queueReaders.Add(queueReader);
             }
 

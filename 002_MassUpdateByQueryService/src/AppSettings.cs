@@ -3,7 +3,7 @@ using System.IO;
 using System.Reflection;
 using Core.Db.ElasticSearch;
 using Core.Db.Mongo;
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 using Core.Helpers.Files;
 using Core.Helpers.QueueAccess;
 using Microsoft.Extensions.Configuration;
@@ -41,6 +41,7 @@ namespace MassUpdateByQueryService
         public string SqlServerSessionStateDB { get { return _configurationRoot.GetConnectionString("SqlServerSessionStateDB"); } }
 
         //RabbitMq
+        public int NumberOfSubscribers { get { return Convert.ToInt32(_configurationRoot["NumberOfSubscribers"]); } }
         public string RabbitMqQueue { get { return _configurationRoot["RabbitMqQueue"]; } }
         public string RabbitMqHostName { get { return _configurationRoot["RabbitMqHostName"]; } }
         public string RabbitMqUsername { get { return _configurationRoot["RabbitMqUsername"]; } }

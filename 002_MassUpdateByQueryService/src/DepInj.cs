@@ -32,7 +32,7 @@ using Core.Helpers.Transactions;
 using Core.Helpers.Users;
 using Core.Db.Data;
 using Сore.Helpers.Tags;
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 
 #region MsSql
 

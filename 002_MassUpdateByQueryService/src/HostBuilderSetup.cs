@@ -1,7 +1,7 @@
 using System.IO;
 using System.Reflection;
 using Core.Db;
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Serilog;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Core.Db;
 using Core.Db.Models;
 using Core.Db.Models.Enumerations;
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 using Core.Helpers.Automapper;
 using Core.Helpers.General;
 using Core.Helpers.GeneralViewModels;
@@ -218,7 +218,7 @@ namespace MassUpdateByQueryService
                 {
                     UserId = massUpdateByQuery.UserId,
                     OrganizationId = massUpdateByQuery.OrganizationId,
-                    Action = WorkflowActionEnum.Update,
+                    Action = WorkflowActionEnum.Updated,
                     ModelType = WorkflowTypeEnum.Item,
                     EntityIds = itemIds.ToArray(),
                     OfficeId = massUpdateByQuery.OfficeId

@@ -1,7 +1,7 @@
 using Core.Db;
 using Core.Db.Models;
 using Core.Db.Models.Enumerations;
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 using Core.Helpers;
 using Core.Helpers.Automapper;
 using Core.Helpers.General;
@@ -270,7 +270,7 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
         var masssUpdateByQuery = await db.ItemMassUpdateQueries
             .FirstAsync(x => x.Id == massUpdateQueryId);
 
-        if (masssUpdateByQuery.Status == ActionByQueryStatusEnum.Cancel)
+        if (masssUpdateByQuery.Status == ActionByQueryStatusEnum.Canceled)
             return true;
         return false;
     }

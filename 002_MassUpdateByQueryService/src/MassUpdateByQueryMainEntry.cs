@@ -1,4 +1,4 @@
-using Core.ESServices.Shared;
+using Core.Services.Shared;
 using Core.Helpers.General;
 using Core.Helpers.SystemServices;
 
