@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# ./run.sh test   builds the solution and runs the tests.
+# ./run.sh start  starts the service with the Elasticsearch stand-in and a new database made from
+#                 003_CoreDb/TrackerContext.sql; Ctrl+C stops both.
+# Both install (as root) and start RabbitMQ when it is missing.
+set -euo pipefail
+cd "$(dirname "$0")"
+if ! command -v rabbitmq-server >/dev/null || ! command -v sqlite3 >/dev/null; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server sqlite3 >/dev/null
+fi
+rabbitmqctl -q status >/dev/null 2>&1 || rabbitmq-server -detached
+rabbitmqctl -q await_startup
+case "${1:-}" in
+  test)
+    dotnet test tests ;;
+  start)
+    rabbitmq-plugins -q enable rabbitmq_management
+    dotnet build -v q 002_MassUpdateByQueryService && dotnet build -v q stubs/Elasticsearch
+    rm -f tracker.db && sqlite3 tracker.db < 003_CoreDb/TrackerContext.sql
+    dotnet run --no-build --project stubs/Elasticsearch &
+    trap "kill $!" EXIT
+    dotnet run --no-build --project 002_MassUpdateByQueryService ;;
+  *)
+    echo "usage: ./run.sh test|start" >&2; exit 2 ;;
+esac
