@@ -9,7 +9,7 @@ if ! command -v rabbitmq-server >/dev/null || ! command -v sqlite3 >/dev/null; t
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq rabbitmq-server sqlite3 >/dev/null
 fi
 rabbitmqctl -q status >/dev/null 2>&1 || rabbitmq-server -detached
-rabbitmqctl -q await_startup
+for i in $(seq 60); do rabbitmqctl -q await_startup >/dev/null 2>&1 && break; sleep 2; done
 case "${1:-}" in
   test)
     dotnet test tests ;;
