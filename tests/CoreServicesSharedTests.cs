@@ -88,12 +88,12 @@ public class CoreServicesSharedTests
         var mainEntry = provider.GetService<ServiceMainEntry>();
 
         mainEntry.Start();
+        TestDb.WaitFor(() => mainEntry.GetNumberQueueReaders() == 2);
         channel.BasicPublish("", settings.RabbitMqQueue, null, Encoding.UTF8.GetBytes("throw"));
         channel.BasicPublish("", settings.RabbitMqQueue, null, Encoding.UTF8.GetBytes("hello"));
 
         TestDb.WaitFor(() => worker.Bodies.Count == 2);
         Assert.Equal(new[] { "hello", "throw" }, worker.Bodies.Order());
-        Assert.Equal(2, mainEntry.GetNumberQueueReaders());
         Thread.Sleep(500);
         mainEntry.Stop();
         Assert.Equal(0, mainEntry.GetNumberQueueReaders());
