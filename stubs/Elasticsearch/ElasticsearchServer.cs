@@ -91,14 +91,13 @@ public class ElasticsearchServer
     }
 
     /// <summary>
-    /// The ids of the documents that hold every term of bool.filter and none of bool.must_not.
+    /// The ids of the documents that hold every term of bool.filter.
     /// </summary>
     private List<string> Matches(string index, JsonNode query)
     {
         var filter = query?["bool"]?["filter"]?.AsArray() ?? new JsonArray();
-        var mustNot = query?["bool"]?["must_not"]?.AsArray() ?? new JsonArray();
         return Index(index)
-            .Where(d => filter.All(term => HoldsTerm(d.Value, term)) && !mustNot.Any(term => HoldsTerm(d.Value, term)))
+            .Where(d => filter.All(term => HoldsTerm(d.Value, term)))
             .Select(d => d.Key)
             .ToList();
     }
