@@ -37,7 +37,7 @@ public class CoreServicesSharedTests
         public int NumberOfSubscribers => 2;
         public string RabbitMqHostName => "localhost";
         public string RabbitMqUsername => "guest";
-        public string RabbitMqPassword => "guest";
+        public string RabbitMqPassword { get; init; } = "guest";
         public string RabbitMqQueue => "core-services-shared-tests";
         public string ServiceName => "CoreServicesSharedTests";
     }
@@ -67,25 +67,27 @@ public class CoreServicesSharedTests
         TestDb.Create(DbFactory(), "CREATE TABLE Jobs (Id INTEGER PRIMARY KEY, Status INTEGER NOT NULL, StartDate TEXT, CompleteDateTime TEXT, ErrorMessage TEXT);");
     }
 
+    private static ServiceMainEntry MainEntry(Settings settings, Worker worker) => new ServiceCollection()
+        .AddLogging()
+        .AddSingleton<IServiceAppSettings>(settings)
+        .AddSingleton<IServiceWorker>(worker)
+        .AddTransient<IQueueReader, QueueReader>()
+        .AddSingleton<IDependencyInjectionFactory>(p => new DependencyInjectionFactory(p))
+        .AddSingleton(DbFactory)
+        .AddSingleton<ISystemServicesHelper, SystemServicesHelper>()
+        .AddSingleton<ServiceMainEntry>()
+        .BuildServiceProvider()
+        .GetService<ServiceMainEntry>();
+
     [Fact]
     public void ServiceMainEntryHandsMessagesToTheWorkerAndAcksThemEvenWhenItThrows()
     {
         var settings = new Settings();
         var worker = new Worker();
-        var provider = new ServiceCollection()
-            .AddLogging()
-            .AddSingleton<IServiceAppSettings>(settings)
-            .AddSingleton<IServiceWorker>(worker)
-            .AddTransient<IQueueReader, QueueReader>()
-            .AddSingleton<IDependencyInjectionFactory>(p => new DependencyInjectionFactory(p))
-            .AddSingleton(DbFactory)
-            .AddSingleton<ISystemServicesHelper, SystemServicesHelper>()
-            .AddSingleton<ServiceMainEntry>()
-            .BuildServiceProvider();
         using var channel = new ConnectionFactory { HostName = "localhost" }.CreateConnection().CreateModel();
         channel.QueueDeclare(settings.RabbitMqQueue, true, false, false, null);
         channel.QueuePurge(settings.RabbitMqQueue);
-        var mainEntry = provider.GetService<ServiceMainEntry>();
+        var mainEntry = MainEntry(settings, worker);
 
         mainEntry.Start();
         TestDb.WaitFor(() => mainEntry.GetNumberQueueReaders() == 2);
@@ -98,6 +100,15 @@ public class CoreServicesSharedTests
         mainEntry.Stop();
         Assert.Equal(0, mainEntry.GetNumberQueueReaders());
         Assert.Equal(0u, channel.MessageCount(settings.RabbitMqQueue));
+    }
+
+    [Fact]
+    public void ReaderThatCannotConnectIsNotCountedAsStarted()
+    {
+        var mainEntry = MainEntry(new Settings { RabbitMqPassword = "wrong" }, new Worker());
+
+        Assert.ThrowsAny<Exception>(() => mainEntry.DoStart());
+        Assert.Equal(0, mainEntry.GetNumberQueueReaders());
     }
 
     [Fact]

@@ -122,6 +122,25 @@ public class MassUpdateByQueryServiceTests : IClassFixture<ServiceFixture>
     }
 
     [Fact]
+    public void RequestsOverTheItemLimitEndInError()
+    {
+        Parallel.For(600000, 700001, new ParallelOptions { MaxDegreeOfParallelism = 8 },
+            i => _service.PutItem(new { Id = i, OrganizationId = 600, Disposed = false }));
+        var itemsId = AddRow(600, "{}");
+        var formsId = AddRow(600, "{}");
+
+        _service.Publish(_service.Settings.RabbitMqItemMassUpdateByQueryQueue, new { MassUpdateByQueryId = itemsId, ItemMassUpdateActions = new { Fields = new { Color = "blue" } } });
+        _service.Publish(_service.Settings.RabbitMqItemMassUpdateFormsByQueryQueue, new { MassUpdateByQueryId = formsId, FormDatum = new { FormId = "9" }, OverwriteForm = true });
+
+        WaitForRow(itemsId, ActionByQueryStatusEnum.Error);
+        WaitForRow(formsId, ActionByQueryStatusEnum.Error);
+        var item = _service.GetItem(600000);
+        Assert.Null(item["Color"]);
+        Assert.Null(item["FormData"]);
+        Assert.Empty(ItemsInHistory(600));
+    }
+
+    [Fact]
     public void CustomDataMassUpdateWritesTheFormDatumIntoTheItems()
     {
         _service.PutItem(new { Id = 501, OrganizationId = 500, Disposed = false, Group = "keep",

@@ -78,8 +78,11 @@ namespace Core.Services.Shared
             }
             catch (Exception ex)
             {
-                // A start failure is only logged, and this reader then receives no messages.
+                // A start failure is logged, the connection is closed and the failure is rethrown, so
+                // the caller does not count this reader as started.
                 _logger.LogError(ex, "Error starting queue reader");
+                connection?.Dispose();
+                throw;
             }
         }
 

@@ -11,6 +11,7 @@ namespace Core.Services.Shared
         private readonly ISystemServicesHelper systemServicesHelper;
         private readonly List<IQueueReader> _queueReaders=new List<IQueueReader>();
         private readonly ILogger<ServiceMainEntry> _logger;
+        private Task startTask;
 
         public ServiceMainEntry(IDependencyInjectionFactory dependencyInjectionFactory, IServiceAppSettings serviceAppSettings,
             ISystemServicesHelper systemServicesHelper, ILogger<ServiceMainEntry> logger)
@@ -26,12 +27,12 @@ namespace Core.Services.Shared
         {
             // Returns at once. DoStart runs as a continuation about one second later, and its
             // exceptions do not reach the caller.
-            Task.Delay(1000).ContinueWith(task => DoStart());
+            startTask = Task.Delay(1000).ContinueWith(task => DoStart());
         }
 
         public void Start(int numberOfSubscribers, Func<IQueueReader> readerFactory, string queue, string failExchange)
         {
-            Task.Delay(1000).ContinueWith(task => DoStart(numberOfSubscribers, readerFactory, queue, failExchange));
+            startTask = Task.Delay(1000).ContinueWith(task => DoStart(numberOfSubscribers, readerFactory, queue, failExchange));
         }
 
         public void DoStart()
@@ -64,6 +65,9 @@ namespace Core.Services.Shared
         public void Stop()
         {
             _logger.LogInformation("Stopping all receivers...");
+            // A delayed start still to run or running is waited for, so every reader it starts is
+            // stopped below.
+            if (startTask != null) Task.WaitAny(startTask);
 
             // A reader that fails to stop is logged, and the remaining readers are still stopped.
             foreach(var qr in _queueReaders)

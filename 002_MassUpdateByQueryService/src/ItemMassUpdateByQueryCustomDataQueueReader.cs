@@ -156,11 +156,12 @@ namespace MassUpdateByQueryService
                 var results = await itemQueryBuilder.PerformSearchScroll(searchVm, massUpdateByQuery.OrganizationId);
                 searchVm.ScrollId = results.Item3;
 
-                // The run stops before touching any item when the match count exceeds 100000.
+                // The run fails, and so ends in Error, before touching any item when the match count
+                // exceeds 100000.
                 if (results.Item2 > MaxActionByQueryItems)
                 {
                     logger.LogWarning($"Max items to update by query is {MaxActionByQueryItems}");
-                    break;
+                    throw new InvalidOperationException($"Max items to update by query is {MaxActionByQueryItems}");
                 }
 
                 // haven't gotten full batch back, we're done
@@ -246,7 +247,7 @@ namespace MassUpdateByQueryService
             await Task.WhenAll(tsks);
             dataCachItemEs.ClearCache();
             massUpdateByQuery.Status = ActionByQueryStatusEnum.Completed;
-            var statusText = $"Completed {totalCount} items in {sw.Elapsed.Minutes} minutes and {sw.Elapsed.Seconds} seconds";
+            var statusText = $"Completed {totalCount} items in {(int)sw.Elapsed.TotalMinutes} minutes and {sw.Elapsed.Seconds} seconds";
             if (skipped > 0)
             {
                 // When items were excluded, the stored query is replaced with the filtered search

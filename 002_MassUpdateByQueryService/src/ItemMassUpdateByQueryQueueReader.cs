@@ -28,8 +28,8 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
     /// </summary>
     private const int BatchSize = 1000;
     /// <summary>
-    /// A search whose total hit count is above this limit is not processed at all; the loop breaks
-    /// before touching any item.
+    /// A search whose total hit count is above this limit is not processed at all; the request fails
+    /// before any item is touched.
     /// </summary>
     private const int MaxActionByQueryItems = 100000;
     private readonly IDataCache _dataCache;
@@ -148,12 +148,12 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
             var swLocal = Stopwatch.StartNew();
             var results = await itemQueryBuilder.PerformSearchScroll(searchVm, massUpdateByQuery.OrganizationId);
 
-            // Item2 is the total hit count. Exceeding the limit leaves the loop without an error,
-            // and the request still ends as Completed with a total of 0.
+            // Item2 is the total hit count. Exceeding the limit fails the request, so it ends in
+            // Error.
             if (results.Item2 > MaxActionByQueryItems)
             {
                 _logger.LogWarning($"Max items to update by query is {MaxActionByQueryItems}");
-                break;
+                throw new InvalidOperationException($"Max items to update by query is {MaxActionByQueryItems}");
             }
 
             searchVm.ScrollId = results.Item3;
@@ -244,7 +244,7 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
         
         massUpdateByQuery.Status = ActionByQueryStatusEnum.Completed;
 
-        var statusText = $"Completed {totalCount} items in {sw.Elapsed.Minutes} minutes and {sw.Elapsed.Seconds} seconds";
+        var statusText = $"Completed {totalCount} items in {(int)sw.Elapsed.TotalMinutes} minutes and {sw.Elapsed.Seconds} seconds";
         if (skipped > 0)
         {
             // When items were skipped, the stored query is replaced with the filtered search,

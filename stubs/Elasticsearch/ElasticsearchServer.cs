@@ -49,6 +49,7 @@ public class ElasticsearchServer
             var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
+            context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes);
             context.Response.Close();
         }
