@@ -16,7 +16,7 @@ case "${1:-}" in
   start)
     rabbitmq-plugins -q enable rabbitmq_management
     dotnet build -v q 002_MassUpdateByQueryService && dotnet build -v q stubs/Elasticsearch
-    rm -f tracker.db && sqlite3 tracker.db < 003_CoreDb/TrackerContext.sql
+    rm -f tracker.db* && sqlite3 tracker.db < 003_CoreDb/TrackerContext.sql >/dev/null
     dotnet run --no-build --project stubs/Elasticsearch &
     trap "kill $!" EXIT
     dotnet run --no-build --project 002_MassUpdateByQueryService ;;
