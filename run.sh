@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # ./run.sh test   builds the solution and runs the tests.
 # ./run.sh start  starts the service with the Elasticsearch stand-in and a new database made from
-#                 003_CoreDb/TrackerContext.sql; Ctrl+C stops both.
+#                 Core.Db/TrackerContext.sql; Ctrl+C stops both.
 # Both install (as root) and start RabbitMQ when it is missing.
 set -euo pipefail
 cd "$(dirname "$0")"
@@ -15,11 +15,11 @@ case "${1:-}" in
     dotnet test tests ;;
   start)
     rabbitmq-plugins -q enable rabbitmq_management
-    dotnet build -v q 002_MassUpdateByQueryService && dotnet build -v q stubs/Elasticsearch
-    rm -f tracker.db* && sqlite3 tracker.db < 003_CoreDb/TrackerContext.sql >/dev/null
+    dotnet build -v q MassUpdateByQueryService && dotnet build -v q stubs/Elasticsearch
+    rm -f tracker.db* && sqlite3 tracker.db < Core.Db/TrackerContext.sql >/dev/null
     dotnet run --no-build --project stubs/Elasticsearch &
     trap "kill $!" EXIT
-    dotnet run --no-build --project 002_MassUpdateByQueryService ;;
+    dotnet run --no-build --project MassUpdateByQueryService ;;
   *)
     echo "usage: ./run.sh test|start" >&2; exit 2 ;;
 esac
