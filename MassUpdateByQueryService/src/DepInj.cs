@@ -31,7 +31,6 @@ using Core.Helpers.Translations;
 using Core.Helpers.Transactions;
 using Core.Helpers.Users;
 using Core.Db.Data;
-using Сore.Helpers.Tags;
 using Core.Services.Shared;
 
 #region MsSql

@@ -3,4 +3,5 @@ namespace Core.Helpers.Tags
 {
     public interface ITagHelper { }
     public class TagHelper : ITagHelper { }
+    public class TagViewModelConverter { }
 }
