@@ -11,7 +11,6 @@ using Core.Helpers.Enums;
 using Core.Helpers.Files;
 using Core.Helpers.FieldsSettings;
 using Core.Helpers.Formatting;
-using Core.Helpers.General;
 using Core.Helpers.Helpers;
 using Core.Helpers.Locations;
 using Core.Helpers.Media;
@@ -56,7 +55,6 @@ using Microsoft.Extensions.Caching.Memory;
 #region DepInj
 
 using System;
-using Core.Helpers.Mongo;
 using Microsoft.Extensions.DependencyInjection;
 
 #endregion

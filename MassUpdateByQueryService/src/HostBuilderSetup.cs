@@ -7,10 +7,6 @@ using Microsoft.Extensions.Hosting;
 using Serilog;
 using Microsoft.Extensions.DependencyInjection;
 
-#region Redis
-
-#endregion
-
 namespace MassUpdateByQueryService
 {
     /// <summary>
