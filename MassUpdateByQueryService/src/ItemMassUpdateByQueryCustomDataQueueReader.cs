@@ -271,8 +271,8 @@ namespace MassUpdateByQueryService
             // A fresh context is used so the status is read from the database and not from the
             // entity tracked by the long-lived context.
             using var db = dbFactory();
-            var masssUpdateByQuery = await db.ItemMassUpdateQueries.FirstAsync(x => x.Id == massUpdateQueryId);
-            if (masssUpdateByQuery.Status == ActionByQueryStatusEnum.Canceled)
+            var massUpdateByQuery = await db.ItemMassUpdateQueries.FirstAsync(x => x.Id == massUpdateQueryId);
+            if (massUpdateByQuery.Status == ActionByQueryStatusEnum.Canceled)
             {
                 return true;
             }

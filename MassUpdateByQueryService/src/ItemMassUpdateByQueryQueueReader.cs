@@ -115,10 +115,10 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
             return;
         }
 
-        var searchVm         = _jsonConverter.ConvertToModel<SearchViewModel>(massUpdateByQuery.Query)!;
+        var searchVm         = _jsonConverter.ConvertToModel<SearchViewModel>(massUpdateByQuery.Query);
         // A second deserialized copy is counted so that the counting call cannot alter the search
         // that is then scrolled.
-        var searchVmCountCopy = _jsonConverter.ConvertToModel<SearchViewModel>(massUpdateByQuery.Query)!;
+        var searchVmCountCopy = _jsonConverter.ConvertToModel<SearchViewModel>(massUpdateByQuery.Query);
 
         var skipped = await itemTransactionQuery.CountUnsuitableTransactionItems(searchVmCountCopy, massUpdateByQuery.OrganizationId);
 
@@ -267,10 +267,10 @@ public class ItemMassUpdateByQueryQueueReader : QueueReader<ItemMassUpdateByQuer
     {
         using var db = _dbFactory.Invoke();
 
-        var masssUpdateByQuery = await db.ItemMassUpdateQueries
+        var massUpdateByQuery = await db.ItemMassUpdateQueries
             .FirstAsync(x => x.Id == massUpdateQueryId);
 
-        if (masssUpdateByQuery.Status == ActionByQueryStatusEnum.Canceled)
+        if (massUpdateByQuery.Status == ActionByQueryStatusEnum.Canceled)
             return true;
         return false;
     }
